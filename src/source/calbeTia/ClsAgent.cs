@@ -26,7 +26,7 @@ namespace calbeTia {
         public async Task DoLogin(ClsAccount account) {
             switch ( account.Broker ) {
                 case "Binance":
-                    _broker = new ClsBrokerBinance();
+                    _broker = new ClsBrokerBinance( this, account );
                     await _broker.DoLogin();
                     break;
             }

@@ -1,6 +1,5 @@
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Firestore;
-using Google.Cloud.Firestore.V1;
 using Grpc.Auth;
 using Grpc.Core;
 using System;

@@ -286,7 +286,7 @@ namespace calbeTia {
         //-----------------------------------------------------------------
         public string urlApi {
             get {
-                return "https://fapi.binance.com/fapi/v1/";
+                return Environment.GetEnvironmentVariable( "BINANCE_URL_API" ) ?? "https://fapi.binance.com/fapi/v1/";
             }
         }
         public string urlStream {
