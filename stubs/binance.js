@@ -1,7 +1,8 @@
 // Stand-in for Binance's USDⓈ-M futures REST API (/fapi/v1/), for runs and tests on this machine.
 // Only the endpoints that calbeTia calls. Settings (environment): BINANCE_STUB_PORT, BINANCE_STUB_APIKEY,
 // BINANCE_STUB_SECRET, BINANCE_STUB_DUAL (starting position mode, true or false), BINANCE_STUB_PRICES
-// (SYMBOL=PRICE,...), BINANCE_STUB_BALANCE (wallet balance, USDT).
+// (SYMBOL=PRICE,...), BINANCE_STUB_BALANCE (wallet balance, USDT), BINANCE_STUB_CLOCK_OFFSET (ms the exchange's clock
+// runs ahead of this machine's).
 const http = require( 'http' );
 const crypto = require( 'crypto' );
 
@@ -10,6 +11,8 @@ const prices = Object.fromEntries( env.BINANCE_STUB_PRICES.split( ',' ).map( p =
 const state = { dual: env.BINANCE_STUB_DUAL === 'true', positions: {}, trades: [], nextId: 1 };
 const num = x => +x.toFixed( 8 );
 const takerFee = 0.0005;
+const serverTime = () => Date.now() + ( +env.BINANCE_STUB_CLOCK_OFFSET || 0 );
+const recvWindow = 5000;
 
 class ApiError extends Error {
     constructor( code, msg ) {
@@ -34,6 +37,10 @@ function checkSigned( req, raw ) {
     const expected = crypto.createHmac( 'sha256', env.BINANCE_STUB_SECRET ).update( at < 0 ? raw : raw.slice( 0, at ) ).digest( 'hex' );
     if ( at < 0 || raw.slice( at + 11 ) !== expected )
         throw new ApiError( -1022, 'Signature for this request is not valid.' );
+    // 時間戳須在伺服器時間前 1000 ms 與後 recvWindow 之間
+    const timestamp = +new URLSearchParams( raw ).get( 'timestamp' ), now = serverTime();
+    if ( !( timestamp < now + 1000 && now - timestamp <= recvWindow ) )
+        throw new ApiError( -1021, 'Timestamp for this request is outside of the recvWindow.' );
 }
 
 function position( symbol ) {
@@ -46,6 +53,9 @@ function fill( q ) {
     mandatory( q, 'side', 'type', 'quantity' );
     if ( q.type !== 'MARKET' ) throw new ApiError( -1116, 'Invalid orderType.' );
     if ( q.side !== 'BUY' && q.side !== 'SELL' ) throw new ApiError( -1117, 'Invalid side.' );
+    // 單向持倉只收 BOTH (或不送), 雙向持倉須送 LONG 或 SHORT
+    if ( state.dual ? ![ 'LONG', 'SHORT' ].includes( q.positionSide ) : ( q.positionSide || 'BOTH' ) !== 'BOTH' )
+        throw new ApiError( -4061, "Order's position side does not match user's setting." );
     const qty = +q.quantity;
     if ( !( qty > 0 ) ) throw new ApiError( -4003, 'Quantity less than or equal to zero.' );
     const price = prices[ symbol ], signed = q.side === 'BUY' ? qty : -qty;
@@ -58,7 +68,7 @@ function fill( q ) {
         p.entry = amt === 0 ? 0 : amt * p.amt < 0 ? price : p.entry;
     }
     p.amt = amt;
-    const quoteQty = num( qty * price ), time = Date.now(), orderId = state.nextId++;
+    const quoteQty = num( qty * price ), time = serverTime(), orderId = state.nextId++;
     const trade = { id: orderId, orderId, symbol, side: q.side, positionSide: q.positionSide || 'BOTH', price: String( price ), qty: String( qty ),
         quoteQty: String( quoteQty ), commission: String( num( quoteQty * takerFee ) ), commissionAsset: 'USDT', realizedPnl: String( realizedPnl ),
         buyer: q.side === 'BUY', maker: false, time };
@@ -90,7 +100,7 @@ function changeMode( q ) {
 }
 
 const routes = {
-    'GET time': () => ( { serverTime: Date.now() } ),
+    'GET time': () => ( { serverTime: serverTime() } ),
     'GET positionSide/dual': () => ( { dualSidePosition: state.dual } ),
     'POST positionSide/dual': changeMode,
     'GET account': account,

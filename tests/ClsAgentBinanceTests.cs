@@ -97,12 +97,13 @@ namespace calbeTia.Tests {
         }
         //-----------------------------------------------------------------
         [Fact]
-        public async Task WrongSecret_OrderRefusedPositionStays() {
+        public async Task WrongSecret_LoginRefusedPositionStays() {
             var agent = await LoggedIn( secret: "wrong-secret" );
             var before = await Position( "BTCUSDT" );
 
             await agent.DoRawMarketOrder( "BTCUSDT", 1m );
 
+            Assert.False( agent.IsLogin );
             Assert.Equal( before, await Position( "BTCUSDT" ) );
         }
     }

@@ -27,7 +27,8 @@ namespace calbeTia {
             switch ( account.Broker ) {
                 case "Binance":
                     _broker = new ClsBrokerBinance( this, account );
-                    await _broker.DoLogin();
+                    if ( !await _broker.DoLogin() )
+                        _broker = null;
                     break;
             }
         }

@@ -53,7 +53,11 @@ namespace calbeTia {
         // 對應 /v1/positionSide/dual (GET)
         public async Task<JPositionMode> apiPositionMode() {
             var parameters = new Dictionary<String, String>();
-            var ret = JsonConvert.DeserializeObject<JPositionMode>( await apiSigned( HttpMethod.Get, "positionSide/dual", parameters ) );
+            var json = await apiSigned( HttpMethod.Get, "positionSide/dual", parameters );
+            var error = JsonConvert.DeserializeObject<JMarginTypeResult>( json );
+            if ( error.code != 0 ) // 錯誤回應, 如 -2015, -1022
+                throw new HttpRequestException( error.msg );
+            var ret = JsonConvert.DeserializeObject<JPositionMode>( json );
             return ret;
         }
         //-----------------------------------------------------------------

@@ -340,13 +340,13 @@ namespace calbeTia {
             var response = await sUrl.GetAsync( url );
 
             var ret = JsonConvert.DeserializeObject<JServerInfo>( response.Content.ReadAsStringAsync().Result );
-            return DateTime.Now;
+            return DateTimeOffset.FromUnixTimeMilliseconds( ret.ServerTime ).LocalDateTime;
         }
 
         // 對應 https://binance-docs.github.io/apidocs/futures/cn/#trade-3
         public async Task<JAccountInfo> apiAccount() {
             var parameters = new Dictionary<String, String>();
-            parameters.Add( "timestamp", DateTimeOffset.Now.ToUnixTimeMilliseconds().ToString() );
+            parameters.Add( "timestamp", new DateTimeOffset( apiServerTime().Result ).ToUnixTimeMilliseconds().ToString() );
             var query = String.Join( "&", parameters.Select( x => x.Key + "=" + x.Value ) );
 
             var signature = HashSignature( query );
@@ -381,7 +381,7 @@ namespace calbeTia {
                 parameters.Add( "type", "MARKET" );
                 parameters.Add( "quantity", Math.Abs( size ).ToString() );
 
-                var positionSide = size > 0 ? "LONG" : "SHORT";
+                var positionSide = "BOTH"; // 單向持倉
                 parameters.Add( "positionSide", positionSide );
 
                 parameters.Add( "timestamp", new DateTimeOffset( apiServerTime().Result ).ToUnixTimeMilliseconds().ToString() ); // 伺服器時間
