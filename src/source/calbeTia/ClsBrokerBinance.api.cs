@@ -43,9 +43,9 @@ namespace calbeTia {
             parameters.Add( "signature", signature );
             query = String.Join( "&", parameters.Select( x=>x.Key + "=" + x.Value ) );
 
-            var sUrl = new HttpClient();
-            sUrl.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
-            var response = await sUrl.SendAsync( new HttpRequestMessage( method, $"{urlApi}{path}?{query}" ) );
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
+            var response = await client.SendAsync( new HttpRequestMessage( method, $"{urlApi}{path}?{query}" ) );
 
             return response.Content.ReadAsStringAsync().Result;
         }

@@ -315,8 +315,8 @@ namespace calbeTia {
                 var currentModel = await apiPositionMode();
                 var dualSidePosition = currentModel.dualSidePosition;
                 if ( dualSidePosition ) {
-                    int msg = await apiChangePositionModel( false );
-                    if ( msg != 0 ) {
+                    int code = await apiChangePositionModel( false );
+                    if ( code != 0 ) {
                         return false;
                     }
                 }
@@ -336,8 +336,8 @@ namespace calbeTia {
         // 對應 https://binance-docs.github.io/apidocs/futures/en/#time
         public async Task<DateTime> apiServerTime() {
             var url = $"{urlApi}time?";
-            var sUrl = new HttpClient();
-            var response = await sUrl.GetAsync( url );
+            var client = new HttpClient();
+            var response = await client.GetAsync( url );
 
             var ret = JsonConvert.DeserializeObject<JServerInfo>( response.Content.ReadAsStringAsync().Result );
             return DateTimeOffset.FromUnixTimeMilliseconds( ret.ServerTime ).LocalDateTime;
@@ -354,10 +354,10 @@ namespace calbeTia {
             query = String.Join( "&", parameters.Select( x => x.Key + "=" + x.Value ) );
 
             var url = $"{urlApi}account?{query}";
-            var sUrl = new HttpClient();
-            sUrl.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
 
-            var response = await sUrl.GetAsync( url );
+            var response = await client.GetAsync( url );
 
             var ret = JsonConvert.DeserializeObject<JAccountInfo>( response.Content.ReadAsStringAsync().Result );
             return ret;
@@ -392,9 +392,9 @@ namespace calbeTia {
                 query = string.Join( "&", parameters.Select( x=>x.Key + "=" + x.Value ) );
 
                 var url = $"{urlApi}order?{query}";
-                var sUrl = new HttpClient();
-                sUrl.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
-                var response = sUrl.PostAsync( url, null ).Result;
+                var client = new HttpClient();
+                client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
+                var response = client.PostAsync( url, null ).Result;
 
                 var ret = JsonConvert.DeserializeObject<JOrder>( response.Content.ReadAsStringAsync().Result );
 
@@ -413,9 +413,9 @@ namespace calbeTia {
             query = String.Join( "&", parameters.Select( x=>x.Key + "=" + x.Value ) );
 
             var url = $"{urlApi}leverage?{query}";
-            var sUrl = new HttpClient();
-            sUrl.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
-            var response = await sUrl.PostAsync( url, null );
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
+            var response = await client.PostAsync( url, null );
 
             var ret = JsonConvert.DeserializeObject<JLeverage>( response.Content.ReadAsStringAsync().Result );
         }
@@ -432,9 +432,9 @@ namespace calbeTia {
             query = String.Join( "&", parameters.Select( x=>x.Key + "=" + x.Value ) );
 
             var url = $"{urlApi}positionRisk?{query}";
-            var sUrl = new HttpClient();
-            sUrl.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
-            var response = await sUrl.GetAsync( url );
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
+            var response = await client.GetAsync( url );
 
             var lv_returnJson = response.Content.ReadAsStringAsync().Result;
             var ret = JsonConvert.DeserializeObject<JPosition[]>( response.Content.ReadAsStringAsync().Result );
