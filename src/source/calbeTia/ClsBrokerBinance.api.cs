@@ -57,8 +57,7 @@ namespace calbeTia {
             var error = JsonConvert.DeserializeObject<JMarginTypeResult>( json );
             if ( error.code != 0 ) // 錯誤回應, 如 -2015, -1022
                 throw new HttpRequestException( error.msg );
-            var ret = JsonConvert.DeserializeObject<JPositionMode>( json );
-            return ret;
+            return JsonConvert.DeserializeObject<JPositionMode>( json );
         }
         //-----------------------------------------------------------------
         // 對應 /v1/positionSide/dual (POST): 成功回傳 0, 否則回傳錯誤碼

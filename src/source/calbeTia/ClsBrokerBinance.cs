@@ -367,9 +367,8 @@ namespace calbeTia {
             await Task.Run( async () => {
                 var accountInfo = await apiAccount();
                 // 下單量 = 跟單主帳戶倉位
-                var role = order.size;
                 // 野蠻市價單
-                await DoRawMarketOrder( order.symbol, role );
+                await DoRawMarketOrder( order.symbol, order.size );
             } );
         }
 
@@ -381,8 +380,7 @@ namespace calbeTia {
                 parameters.Add( "type", "MARKET" );
                 parameters.Add( "quantity", Math.Abs( size ).ToString() );
 
-                var positionSide = "BOTH"; // 單向持倉
-                parameters.Add( "positionSide", positionSide );
+                parameters.Add( "positionSide", "BOTH" ); // 單向持倉
 
                 parameters.Add( "timestamp", new DateTimeOffset( apiServerTime().Result ).ToUnixTimeMilliseconds().ToString() ); // 伺服器時間
                 var query = string.Join( "&", parameters.Select( x=>x.Key + "=" + x.Value ) );
@@ -436,7 +434,6 @@ namespace calbeTia {
             client.DefaultRequestHeaders.Add( "X-MBX-APIKEY", _account.APIKey );
             var response = await client.GetAsync( url );
 
-            var lv_returnJson = response.Content.ReadAsStringAsync().Result;
             var ret = JsonConvert.DeserializeObject<JPosition[]>( response.Content.ReadAsStringAsync().Result );
         }
     }
